@@ -129,7 +129,7 @@ internal sealed class FormConexion : Form
         // A port of zero or less is shown as an empty field.
         _servidor.Text = d.Servidor; _puerto.Text = d.Puerto > 0 ? d.Puerto.ToString() : "";
         // An empty user gets "postgres" only when the engine is PostgreSQL.
-        _usuario.Text = d.Usuario != "" ? d.Usuario : (d.Motor == Motor.PostgreSql ? "postgres" : "");
+        _usuario.Text = d.Usuario != "" ? d.Usuario : (d.Motor == Motor.Postgres ? "postgres" : "");
         _clave.Text = d.Clave; _base.Text = d.Base;
         _windows.Checked = d.SeguridadWindows;
         _origen = d.Origen;
@@ -188,7 +188,7 @@ internal sealed class FormConexion : Form
         // untrimmed. SeguridadWindows can be true only for SQL Server.
         Datos = new DatosConexion
         {
-            Motor = sql ? Motor.SqlServer : Motor.PostgreSql,
+            Motor = sql ? Motor.SqlServer : Motor.Postgres,
             Servidor = _servidor.Text.Trim(),
             Puerto = int.TryParse(_puerto.Text.Trim(), out var p) ? p : 0,
             Usuario = _usuario.Text.Trim(),

@@ -68,7 +68,7 @@ internal sealed class Servidor
     {
         DbConnection conexion = Pg ? new NpgsqlConnection(Cadena(baseDatos)) : new SqlConnection(Cadena(baseDatos));
         try { await conexion.OpenAsync(ct); }
-        catch { await conexion.DisposeAsync(); throw; }
+        catch { conexion.Dispose(); throw; }
         return conexion;
     }
 
@@ -156,10 +156,10 @@ internal sealed class Servidor
             : "SELECT name FROM sys.databases WHERE HAS_DBACCESS(name) = 1 AND database_id > 4 " +
               "AND name NOT IN ('distribution','ReportServer','ReportServerTempDB','SSISDB') ORDER BY name";
         var lista = new List<string>();
-        await using DbConnection c = await AbrirAsync(null, ct);
-        await using DbCommand cmd = c.CreateCommand();
+        using DbConnection c = await AbrirAsync(null, ct);
+        using DbCommand cmd = c.CreateCommand();
         cmd.CommandText = sql;
-        await using DbDataReader r = await cmd.ExecuteReaderAsync(ct);
+        using DbDataReader r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct)) lista.Add(r.GetString(0));
         return lista;
     }
@@ -172,10 +172,10 @@ internal sealed class Servidor
                      $"WHERE table_schema NOT IN ({esquemas}) ORDER BY table_type, table_name";
 
         var lista = new List<Objeto>();
-        await using DbConnection c = await AbrirAsync(baseDatos, ct);
-        await using DbCommand cmd = c.CreateCommand();
+        using DbConnection c = await AbrirAsync(baseDatos, ct);
+        using DbCommand cmd = c.CreateCommand();
         cmd.CommandText = sql;
-        await using DbDataReader r = await cmd.ExecuteReaderAsync(ct);
+        using DbDataReader r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct))
             lista.Add(new Objeto(r.GetString(0), r.GetString(1), r.GetString(2).Contains("VIEW", System.StringComparison.OrdinalIgnoreCase)));
         return lista;
@@ -185,13 +185,13 @@ internal sealed class Servidor
         System.Threading.CancellationToken ct = default)
     {
         var lista = new List<Columna>();
-        await using DbConnection c = await AbrirAsync(baseDatos, ct);
-        await using DbCommand cmd = c.CreateCommand();
+        using DbConnection c = await AbrirAsync(baseDatos, ct);
+        using DbCommand cmd = c.CreateCommand();
         cmd.CommandText = "SELECT column_name, data_type, character_maximum_length, is_nullable " +
                           "FROM information_schema.columns WHERE table_schema = @e AND table_name = @t ORDER BY ordinal_position";
         DbParameter pe = cmd.CreateParameter(); pe.ParameterName = "@e"; pe.Value = o.Esquema; cmd.Parameters.Add(pe);
         DbParameter pt = cmd.CreateParameter(); pt.ParameterName = "@t"; pt.Value = o.Nombre; cmd.Parameters.Add(pt);
-        await using DbDataReader r = await cmd.ExecuteReaderAsync(ct);
+        using DbDataReader r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct))
             lista.Add(new Columna(r.GetString(0), r.GetString(1),
                 r.IsDBNull(2) ? (int?)null : System.Convert.ToInt32(r.GetValue(2)),
