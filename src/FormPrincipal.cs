@@ -45,7 +45,7 @@ internal sealed class FormPrincipal : Form
         BackColor = Estilo.Fondo;
         ForeColor = Estilo.TextoNormal;
         StartPosition = FormStartPosition.CenterScreen;
-        ClientSize = new Size(1200, 720);
+        ClientSize = new Size(1300, 720);
 
         var icono = Estilo.Icono();
         if (icono is not null) Icon = icono;
@@ -60,6 +60,7 @@ internal sealed class FormPrincipal : Form
         // Columna derecha: la rejilla, la línea de estado debajo y la barra encima.
         var derecha = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 0, 12, 0) };
         Estilo.Vestir(_rejilla);
+        _rejilla.AllowUserToAddRows = false;
         // The physical row id is read only to find the row again; it is never shown.
         _rejilla.DataBindingComplete += (_, _) =>
         {
@@ -73,17 +74,24 @@ internal sealed class FormPrincipal : Form
 
         var barra = new Panel { Dock = DockStyle.Top, Height = 56 };
         barra.Controls.Add(Estilo.Etiqueta("Filtro (WHERE)", 0, 16, 110, 22, 10F));
-        _filtro = Estilo.Caja(112, 16, 250); barra.Controls.Add(_filtro);
-        barra.Controls.Add(Estilo.Etiqueta("Filas", 374, 16, 44, 22, 10F));
-        _tope.Location = new Point(420, 16); _tope.Size = new Size(80, 27); _tope.Font = Estilo.Fuente(10F);
+        _filtro = Estilo.Caja(112, 16, 180); barra.Controls.Add(_filtro);
+        barra.Controls.Add(Estilo.Etiqueta("Filas", 302, 16, 44, 22, 10F));
+        _tope.Location = new Point(348, 16); _tope.Size = new Size(70, 27); _tope.Font = Estilo.Fuente(10F);
         barra.Controls.Add(_tope);
-        var consultar = Estilo.Boton("Consultar", TipoBoton.Principal, 512, 12, 100, 36);
-        _guardar = Estilo.Boton("Guardar", TipoBoton.Principal, 620, 12, 100, 36);
-        var cambiar = Estilo.Boton("Cambiar conexión", TipoBoton.Normal, 728, 12, 150, 36);
+        var consultar = Estilo.Boton("Consultar", TipoBoton.Principal, 428, 12, 96, 36);
+        _guardar = Estilo.Boton("Guardar", TipoBoton.Principal, 530, 12, 96, 36);
+        // Rows are added and deleted with these buttons: the grid selects cells, not rows, and
+        // Mono's grid breaks when the user types into its own new row.
+        var nueva = Estilo.Boton("Nueva fila", TipoBoton.Normal, 632, 12, 96, 36);
+        var borrar = Estilo.Boton("Borrar fila", TipoBoton.Normal, 734, 12, 96, 36);
+        var cambiar = Estilo.Boton("Cambiar conexión", TipoBoton.Normal, 836, 12, 140, 36);
         consultar.Click += async (_, _) => await ConsultarAsync();
         _guardar.Click += async (_, _) => await GuardarAsync();
+        nueva.Click += (_, _) => NuevaFila();
+        borrar.Click += (_, _) => BorrarFila();
         cambiar.Click += (_, _) => CambiarConexion();
-        barra.Controls.Add(consultar); barra.Controls.Add(_guardar); barra.Controls.Add(cambiar);
+        barra.Controls.Add(consultar); barra.Controls.Add(_guardar); barra.Controls.Add(nueva);
+        barra.Controls.Add(borrar); barra.Controls.Add(cambiar);
         derecha.Controls.Add(barra);
         raiz.Controls.Add(derecha);
 
@@ -182,7 +190,7 @@ internal sealed class FormPrincipal : Form
             _seleccion = sql; _conFila = conFila;
             _rejilla.DataSource = tabla;
             _rejilla.ReadOnly = o.EsVista;
-            _rejilla.AllowUserToAddRows = _rejilla.AllowUserToDeleteRows = _guardar.Enabled = !o.EsVista;
+            _rejilla.AllowUserToDeleteRows = _guardar.Enabled = !o.EsVista;
             Avisar(tabla.Rows.Count + " filas de " + o.Nombre + (o.EsVista ? ", vista de solo lectura." : "."), false);
         }
         catch (Exception ex) { Avisar(Servidor.Claro(ex), true); }
@@ -200,6 +208,24 @@ internal sealed class FormPrincipal : Form
         adaptador.Fill(tabla);
         return tabla;
     });
+
+    /// <summary>Añade una fila vacía al final y la deja lista para escribir en ella.</summary>
+    private void NuevaFila()
+    {
+        if (_rejilla.ReadOnly || _rejilla.DataSource is not DataTable tabla) return;
+        tabla.DefaultView.AddNew();
+        var fila = _rejilla.Rows[_rejilla.Rows.Count - 1];
+        _rejilla.CurrentCell = fila.Cells.Cast<DataGridViewCell>().FirstOrDefault(c => c.Visible && !c.ReadOnly);
+        _rejilla.Focus();
+    }
+
+    /// <summary>Marca como borrada la fila actual; Guardar la borra en el servidor.</summary>
+    private void BorrarFila()
+    {
+        if (_rejilla.ReadOnly || _rejilla.CurrentRow?.DataBoundItem is not DataRowView fila) return;
+        fila.Delete();
+        Avisar("Fila borrada; Guardar la borra en el servidor.", false);
+    }
 
     /// <summary>Escribe en el servidor las filas nuevas, cambiadas y borradas de la rejilla.</summary>
     private async Task GuardarAsync()
