@@ -46,7 +46,9 @@ internal static class Estilo
         try
         {
             using Stream? s = Recurso(nombre);
-            return s == null ? null : new Bitmap(Image.FromStream(s));
+            if (s == null) return null;
+            using Image leida = Image.FromStream(s);
+            return new Bitmap(leida);
         }
         catch { return null; }
     }
