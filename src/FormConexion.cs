@@ -32,8 +32,8 @@ internal sealed class FormConexion : Form
     /// </summary>
     public DatosConexion Datos { get; private set; } = new();
 
-    /// <summary>--botonCancelar deja cambiar el texto del botón de cerrar.</summary>
-    public FormConexion(DatosConexion? previos, string aviso, string botonCancelar = "Salir")
+    /// <summary>botonCancelar deja cambiar el texto del botón de cerrar.</summary>
+    public FormConexion(DatosConexion? previos, string? aviso, string botonCancelar = "Salir")
     {
         Text = "Administrador de datos";
         AutoScaleDimensions = new SizeF(96F, 96F);

@@ -263,7 +263,7 @@ internal sealed class FormPrincipal : Form
     /// <summary>Pide otros datos de conexión; si se aceptan, la ventana se cierra para volver a conectar.</summary>
     private void CambiarConexion()
     {
-        using var form = new FormConexion(_servidor.Datos, null!, "Cancelar");
+        using var form = new FormConexion(_servidor.Datos, null, "Cancelar");
         if (form.ShowDialog(this) != DialogResult.OK) return;
         NuevaConexion = form.Datos;
         Reconectar = true;

@@ -33,7 +33,7 @@ internal sealed class Servidor
     /// <summary>
     /// El propio builder traduce bien los valores con espacios y caracteres especiales.
     /// </summary>
-    public string Cadena(string baseDatos)
+    public string Cadena(string? baseDatos)
     {
         if (Pg)
             return new NpgsqlConnectionStringBuilder {
@@ -63,7 +63,7 @@ internal sealed class Servidor
         return b.ConnectionString;
     }
 
-    public async System.Threading.Tasks.Task<DbConnection> AbrirAsync(string baseDatos,
+    public async System.Threading.Tasks.Task<DbConnection> AbrirAsync(string? baseDatos,
         System.Threading.CancellationToken ct = default)
     {
         DbConnection conexion = Pg ? new NpgsqlConnection(Cadena(baseDatos)) : new SqlConnection(Cadena(baseDatos));
