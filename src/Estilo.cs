@@ -22,13 +22,13 @@ internal static class Estilo
     public static readonly Color FondoAmbar = Color.FromArgb(255, 243, 214);
     public static readonly Color Ambar = Color.FromArgb(150, 95, 0);
     /// <summary>Naranja corporativo: la raya de arriba y de abajo y el subtítulo.</summary>
-    public static readonly Color Naranja = System.Drawing.Color.FromArgb(209, 100, 53);
+    public static readonly Color Naranja = Color.FromArgb(209, 100, 53);
 
     /// <summary>Pie oscuro, el mismo en todas nuestras herramientas.</summary>
-    public static readonly Color Pie = System.Drawing.Color.FromArgb(31, 41, 55);
-    public static readonly Color TextoPie = System.Drawing.Color.FromArgb(203, 213, 225);
+    public static readonly Color Pie = Color.FromArgb(31, 41, 55);
+    public static readonly Color TextoPie = Color.FromArgb(203, 213, 225);
     /// <summary>Fondo del modo oscuro.</summary>
-    public static readonly Color Noche = System.Drawing.Color.FromArgb(6, 22, 47);
+    public static readonly Color Noche = Color.FromArgb(6, 22, 47);
 
     public const string Programa = "Administrador de datos";
     public const int AltoCabecera = 64;
