@@ -22,7 +22,7 @@ internal sealed class DatosConexion
     public string Origen { get; set; } = "";
 
     /// <summary>
-    /// The default Motor value reads as PostgreSQL; any other value reads as SQL Server.
+    /// Motor.Postgres reads as PostgreSQL; any other value reads as SQL Server.
     /// </summary>
-    public string NombreMotor => Motor != default(Motor) ? "SQL Server" : "PostgreSQL";
+    public string NombreMotor => Motor != Motor.Postgres ? "SQL Server" : "PostgreSQL";
 }
