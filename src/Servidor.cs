@@ -127,12 +127,12 @@ internal sealed class Servidor
             return p;
         }
 
-        DbCommand ex = conexion.CreateCommand();
-        ex.CommandText = "UPDATE " + NombreCompleto(o) + " SET "
+        DbCommand actualiza = conexion.CreateCommand();
+        actualiza.CommandText = "UPDATE " + NombreCompleto(o) + " SET "
             + string.Join(", ", columnas.Select((c, i) => Comillas(c.ColumnName) + " = @p" + i))
             + " WHERE " + CondicionFila("@fila");
-        for (int i = 0; i < columnas.Count; i++) Par(ex, "@p" + i, columnas[i].ColumnName, DataRowVersion.Current);
-        Par(ex, "@fila", ColumnaFila, DataRowVersion.Original);
+        for (int i = 0; i < columnas.Count; i++) Par(actualiza, "@p" + i, columnas[i].ColumnName, DataRowVersion.Current);
+        Par(actualiza, "@fila", ColumnaFila, DataRowVersion.Original);
 
         DbCommand ins = conexion.CreateCommand();
         ins.CommandText = "INSERT INTO " + NombreCompleto(o) + " ("
@@ -144,7 +144,7 @@ internal sealed class Servidor
         borra.CommandText = "DELETE FROM " + NombreCompleto(o) + " WHERE " + CondicionFila("@fila");
         Par(borra, "@fila", ColumnaFila, DataRowVersion.Original);
 
-        adaptador.UpdateCommand = ex;
+        adaptador.UpdateCommand = actualiza;
         adaptador.InsertCommand = ins;
         adaptador.DeleteCommand = borra;
     }
