@@ -194,7 +194,7 @@ internal sealed class Servidor
         using DbDataReader r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct))
             lista.Add(new Columna(r.GetString(0), r.GetString(1),
-                r.IsDBNull(2) ? (int?)null : System.Convert.ToInt32(r.GetValue(2)),
+                r.IsDBNull(2) ? null : System.Convert.ToInt32(r.GetValue(2)),
                 string.Equals(r.GetString(3), "YES", System.StringComparison.OrdinalIgnoreCase)));
         return lista;
     }
